@@ -20,6 +20,7 @@ namespace FtpConsoleClient.Tests
             return path;
         }
 
+        [System.Runtime.Versioning.SupportedOSPlatform("linux")]
         static string Mode(string path)
         {
             return Convert.ToString((int)File.GetUnixFileMode(path), 8);
@@ -57,7 +58,7 @@ namespace FtpConsoleClient.Tests
             File.WriteAllBytes(Path.Combine(slow, "big.bin"), new byte[200000]);
             Client client = Connect();
             client.Run("cd /" + Path.GetFileName(slow));
-            Assert.Matches(@"\d\d\.\d% completed\.", client.Run("get big.bin"));
+            Assert.Matches(@"\b[1-9]\d\.\d% completed\.", client.Run("get big.bin"));
             Assert.Equal(200000, new FileInfo(Path.Combine(Local, "big.bin")).Length);
         }
 
@@ -203,6 +204,7 @@ namespace FtpConsoleClient.Tests
             Assert.Contains("Total size: 1 KB", client.Run("calc d"));
             Assert.Contains("Total size: 1.5 KB", client.Run("calc -r d"));
             Assert.Contains("Total size: 100 B", client.Run("calc *.txt"));
+            Assert.Contains("Total size: 1000 B", client.Run("calc d/*.txt"));
         }
 
         [Fact]

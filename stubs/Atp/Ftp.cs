@@ -16,7 +16,6 @@ namespace Atp.Net
     public class Ftp
     {
         readonly Session _session = new Session();
-        FtpTransferType _transferType = FtpTransferType.Binary;
         X509Certificate _acceptedCertificate;
 
         public Ftp()
@@ -59,10 +58,9 @@ namespace Atp.Net
 
         public FtpTransferType TransferType
         {
-            get { return _transferType; }
+            get { return _session.Config.DownloadDataType == FtpDataType.ASCII ? FtpTransferType.Ascii : FtpTransferType.Binary; }
             set
             {
-                _transferType = value;
                 FtpDataType type = value == FtpTransferType.Ascii ? FtpDataType.ASCII : FtpDataType.Binary;
                 _session.Config.DownloadDataType = type;
                 _session.Config.UploadDataType = type;
@@ -111,7 +109,8 @@ namespace Atp.Net
         /// <summary>Sends CCC; the control connection goes on in plain text.</summary>
         public void ClearCommandChannel()
         {
-            Run(() => _session.ClearCommandChannel());
+            Execute("CCC");
+            _session.EndEncryption();
         }
 
         /// <summary>Sends PWD, so that its reply is shown, and returns the path.</summary>
@@ -203,7 +202,7 @@ namespace Atp.Net
         {
             // With a progress callback FluentFTP stops at the binary size, which cuts short an
             // ASCII transfer; without one it reads to the end.
-            bool ascii = _transferType == FtpTransferType.Ascii;
+            bool ascii = TransferType == FtpTransferType.Ascii;
             Transfer(progress => _session.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite, FtpVerify.None, ascii ? null : progress));
         }
 
@@ -221,7 +220,8 @@ namespace Atp.Net
         {
             long remoteSize = Run(() => _session.GetFileSize(remotePath));
             long localSize = File.Exists(localPath) ? new FileInfo(localPath).Length : 0;
-            if (localSize >= remoteSize)
+            // A missing remote file (-1) goes on to the download, which reports the server's 550.
+            if (remoteSize >= 0 && localSize >= remoteSize)
                 return localSize == remoteSize ? 0 : -1;
 
             Transfer(progress => _session.DownloadFile(localPath, remotePath, FtpLocalExists.Resume, FtpVerify.None, progress));
@@ -386,12 +386,9 @@ namespace Atp.Net
             return GetAbsolutePath(path);
         }
 
-        public void ClearCommandChannel()
+        /// <summary>Goes on in plain text after the server's 200 reply to CCC.</summary>
+        public void EndEncryption()
         {
-            FtpReply reply = Execute("CCC");
-            if (!reply.Success)
-                throw new FluentFTP.Exceptions.FtpCommandException(reply);
-
             // The server ends its side of TLS with close_notify: reading up to it lets the
             // plain-text exchange follow.
             var buffer = new byte[256];
