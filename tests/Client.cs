@@ -177,6 +177,14 @@ namespace FtpConsoleClient.Tests
             return _client = new Client(arguments, Local, Home);
         }
 
+        /// <summary>Starts the client without arguments and waits for its first prompt.</summary>
+        protected Client StartAtPrompt()
+        {
+            Client client = Start();
+            client.Expect("Ftp> ");
+            return client;
+        }
+
         /// <summary>Starts the client on the plain connection, logs in and changes to Remote.</summary>
         protected Client Connect()
         {

@@ -6,6 +6,7 @@ using Xunit;
 namespace FtpConsoleClient.Tests
 {
     /// <summary>The file commands, checked on both sides.</summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
     public class FileTests : FtpTest
     {
         public FileTests(FtpServer server) : base(server)
@@ -20,7 +21,6 @@ namespace FtpConsoleClient.Tests
             return path;
         }
 
-        [System.Runtime.Versioning.SupportedOSPlatform("linux")]
         static string Mode(string path)
         {
             return Convert.ToString((int)File.GetUnixFileMode(path), 8);
@@ -220,8 +220,7 @@ namespace FtpConsoleClient.Tests
         public void FileCommandsNeedAConnectionAndTheirArguments()
         {
             string[] commands = { "get", "put", "rget", "rput", "putdir", "getdir", "mkdir", "rmdir", "del", "chmod", "ren", "calc" };
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             foreach (string command in commands.Append("timedif"))
                 Assert.Contains("Not connected.", client.Run(command + " x"));
 

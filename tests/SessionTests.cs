@@ -36,8 +36,7 @@ namespace FtpConsoleClient.Tests
         [Fact]
         public void OpenAsksForTheHostAndLogsIn()
         {
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             client.Send("open");
             client.Expect("Connect to: ");
             client.Send("");
@@ -58,8 +57,7 @@ namespace FtpConsoleClient.Tests
         [Fact]
         public void OpenRefusesBadArguments()
         {
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             Assert.Contains("Invalid port number.", client.Run("open 127.0.0.1 0"));
             Assert.Contains("Invalid port number.", client.Run("open 127.0.0.1 abc"));
             Assert.Contains("Usage: hostname [port] [security]", client.Run("open 127.0.0.1 2121 ex more"));
@@ -155,8 +153,7 @@ namespace FtpConsoleClient.Tests
         [Fact]
         public void ActiveAndPassiveListings()
         {
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             Assert.Contains("Passive mode is off.", client.Run("active"));
             client.Send("open 127.0.0.1 2121");
             client.Login();
@@ -168,8 +165,7 @@ namespace FtpConsoleClient.Tests
         [Fact]
         public void ClsClearsTheScreen()
         {
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             client.Run("cls");
             Assert.Contains("\x1b[2J", client.RawOutput);
         }

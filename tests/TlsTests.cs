@@ -14,8 +14,7 @@ namespace FtpConsoleClient.Tests
         /// <summary>Opens a secured connection, accepts the server's certificate for it, logs in and changes to Remote.</summary>
         Client OpenSecured(string port, string security, out string opened)
         {
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             client.Send("open 127.0.0.1 " + port + " " + security);
             opened = client.Expect("[a,y,n]?");
             client.Send("y");
@@ -62,8 +61,7 @@ namespace FtpConsoleClient.Tests
         [Fact]
         public void ServerCertificateIsAskedForOncePerConnection()
         {
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             client.Send("open 127.0.0.1 2121 ex");
             client.Expect("[a,y,n]?");
             client.Send("n");
@@ -94,8 +92,7 @@ namespace FtpConsoleClient.Tests
             string log = Path.Combine(Server.Root, "tls.log");
             int sent = File.ReadLines(log).Count(line => line.Contains("Client: CN = FtpConsoleClient test client"));
 
-            Client client = Start();
-            client.Expect("Ftp> ");
+            Client client = StartAtPrompt();
             client.Send("open 127.0.0.1 2121 ex");
             Assert.Contains("1. CN=FtpConsoleClient test client", client.Expect("Select certificate [0 - 1]: "));
             client.Send("1");
