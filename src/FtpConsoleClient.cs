@@ -1122,8 +1122,8 @@ namespace FtpSamples
             while (true)
             {
                 Console.Write("Ftp> ");
-                // ReadLine returns null at the end of input, which would throw on Trim.
-                string line = Console.ReadLine().Trim();
+                // ReadLine returns null at the end of input, which quits as "quit" does.
+                string line = (Console.ReadLine() ?? "quit").Trim();
 
                 string[] @params = ConsoleUtil.ParseParams(line);
                 // This assumes ParseParams always returns at least one element, even for an empty
