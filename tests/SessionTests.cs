@@ -132,7 +132,7 @@ namespace FtpConsoleClient.Tests
             Assert.Contains("-rw-r--r-- 644", client.Run("ls -l"));
             string ls = client.Run("ls");
             Assert.Contains("\na.txt", ls.Replace("\r", ""));
-            Assert.DoesNotContain("644", ls);
+            Assert.DoesNotContain("-rw-r--r--", ls);
         }
 
         [Fact]
