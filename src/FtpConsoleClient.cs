@@ -843,7 +843,7 @@ namespace FtpSamples
 
             try
             {
-                var files = (FtpFileInfoCollection)_client.ListDirectory();
+                var files = _client.ListDirectory();
                 long size = 0;
                 int count = 0;
 
@@ -900,7 +900,7 @@ namespace FtpSamples
             }
 
             _operationTime = DateTime.Now;
-            var files = (FtpFileInfoCollection)_client.ListDirectory();
+            var files = _client.ListDirectory();
 
             for (int i = 0; i < files.Count; i++)
             {
